@@ -184,7 +184,8 @@ namespace Plugins.Socket
                     _wss.Log.Level = LogLevel.Error;
                     _wss.Log.Output = (LogData d, string s) => ApplicationLog.WriteError(new Exception(d.ToString()));
 
-                    _wss.AddWebSocketService<DocumentExtension>("/");
+                    _wss.AddWebSocketService<DocumentExtension>("/", behavior => behavior.OriginValidator =
+                        origin => origin == null || origin.Contains("-extension://"));
                     _wss.Start();
 
                     ApplicationLog.WriteInfo("Запущен сервер для веб-расширений на: " + (_port + i));

@@ -71,6 +71,15 @@ namespace Plugins.Socket.Tests
             Assert.IsType<SocketDocumentRetreiver>(_documentRetreiver);
             Assert.IsType<SocketStatusProvider>(_statusProvider);
             Assert.Equal(WebSocketState.Open, _plugin.Client.ReadyState);
+
+            // A browser extension may connect; a web page open in the browser may not.
+            var extension = new WebSocket("ws://127.0.0.1:12345/") { Origin = "chrome-extension://abcdef" };
+            var page = new WebSocket("ws://127.0.0.1:12345/") { Origin = "https://example.org" };
+            extension.Connect();
+            page.Connect();
+            Assert.Equal(WebSocketState.Open, extension.ReadyState);
+            Assert.NotEqual(WebSocketState.Open, page.ReadyState);
+            extension.Close();
         }
 
         [Fact]
