@@ -82,22 +82,18 @@ namespace Plugins.Socket
 
         private static DocumentInfo ProcessDocumentPrivate(BrowserMessage e)
         {
-            string documentType = "private";
-            string document = e.Url;
-            e.DocumentType = documentType;
-            e.Document = document;
+            e.DocumentType = "private";
+            e.Document = e.Url;
             return ProcessBrowserMessage(e);
         }
 
         private static string MapGetDocumentName(string document, string documentType)
         {
-            string text = documentType;
-
-            switch (text)
+            switch (documentType)
             {
                 case "url":
                     Uri uri = UrlHelper.ExtractUrl(document);
-                    if ((object)uri == null)
+                    if (uri == null)
                     {
                         return null;
                     }
@@ -110,13 +106,11 @@ namespace Plugins.Socket
 
         private static string MapGetDocumentGroupName(string documentName, string documentType)
         {
-            string text = documentType;
-
-            switch (text)
+            switch (documentType)
             {
                 case "url":
                     Uri uri = UrlHelper.ExtractUrl(documentName);
-                    if ((object)uri == null)
+                    if (uri == null)
                     {
                         return null;
                     }
@@ -137,11 +131,9 @@ namespace Plugins.Socket
             switch (browser)
             {
                 case BrowserMessage e:
-                    var isPrivate = e.IsPrivate;
-
-                    if (isPrivate != null)
+                    if (e.IsPrivate != null)
                     {
-                        return isPrivate.Value;
+                        return e.IsPrivate.Value;
                     }
 
                     return false;
