@@ -149,9 +149,9 @@ namespace Plugins.Socket
 
             if (message == null)
             {
-                var tempProcessName = _mapProcessNames.GetValueOrDefault(processName.ToLower());
+                var mappedProcessName = _mapProcessNames.GetValueOrDefault(processName.ToLower());
 
-                var processNameKey = tempProcessName?.ToLower() ?? processName.ToLower();
+                var processNameKey = mappedProcessName?.ToLower() ?? processName.ToLower();
 
                 message = DocumentCacheByProcessName.GetValueOrDefault(processNameKey);
             }
